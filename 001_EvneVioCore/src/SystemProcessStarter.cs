@@ -1,0 +1,20 @@
+using System.Diagnostics;
+
+namespace EvneVio.Core;
+
+public sealed class SystemProcessStarter : IProcessStarter
+{
+    public static readonly SystemProcessStarter Instance = new();
+
+    public void Start(string executable, string workingDirectory)
+    {
+        var psi = new ProcessStartInfo(executable)
+        {
+            WorkingDirectory = workingDirectory,
+            UseShellExecute = false,
+        };
+        using var process = Process.Start(psi)
+            ?? throw new LauncherException(FailureKind.Io,
+                "No se pudo abrir el proceso.");
+    }
+}

@@ -1,0 +1,14 @@
+using EvneVio.Core.Install;
+using EvneVio.Core.Manifests;
+using EvneVio.Core.Net;
+using EvneVio.Core.Platform;
+
+namespace EvneVio.Core.Update;
+
+/// <summary>
+/// Un juego ya instalado: su manifiesto local y el directorio donde vive.
+/// </summary>
+public sealed record InstalledGame(Manifest Manifest, string Directory);
+
+/// <summary>Resultado total de una actualización.</summary>
+public sealed record GameUpdateResult(InstalledGame Installed, bool Changed, int BlobsDownloaded, int FilesReused);
