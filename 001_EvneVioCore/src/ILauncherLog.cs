@@ -2,6 +2,14 @@ using System.Globalization;
 
 namespace EvneVio.Core;
 
+/// <summary>La bitácora del launcher.</summary>
+public interface ILauncherLog
+{
+    void Info(string message);
+    void Warn(string message);
+    void Error(string message);
+}
+
 /// <summary>Implementación silenciosa de la bitácora.</summary>
 public sealed class NullLog : ILauncherLog
 {

@@ -1,5 +1,11 @@
 namespace EvneVio.Core;
 
+/// <summary>Bytes libres en el disco de una ruta.</summary>
+public interface IDiskSpace
+{
+    long AvailableBytes(string path);
+}
+
 /// <summary>Volumen disponible real por raíz del sistema (DriveInfo.AvailableFreeSpace).
 /// Está detrás de una interfaz para que las pruebas simulen disco insuficiente.</summary>
 public sealed class SystemDiskSpace : IDiskSpace

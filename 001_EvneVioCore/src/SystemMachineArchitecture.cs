@@ -2,6 +2,14 @@ using System.Runtime.InteropServices;
 
 namespace EvneVio.Core;
 
+public enum CpuArchitecture { X64, Arm64 }
+
+/// <summary>La arquitectura de la máquina, para elegir el binario de macOS.</summary>
+public interface IMachineArchitecture
+{
+    CpuArchitecture Current { get; }
+}
+
 public sealed class SystemMachineArchitecture : IMachineArchitecture
 {
     public static readonly SystemMachineArchitecture Instance = new();

@@ -2,6 +2,12 @@ using System.Diagnostics;
 
 namespace EvneVio.Core;
 
+/// <summary>Abre un programa sin esperarlo; detrás de una interfaz para las pruebas.</summary>
+public interface IProcessStarter
+{
+    void Start(string executable, string workingDirectory);
+}
+
 public sealed class SystemProcessStarter : IProcessStarter
 {
     public static readonly SystemProcessStarter Instance = new();

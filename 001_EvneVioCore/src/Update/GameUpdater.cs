@@ -11,4 +11,4 @@ namespace EvneVio.Core.Update;
 public sealed record InstalledGame(Manifest Manifest, string Directory);
 
 /// <summary>Resultado total de una actualización.</summary>
-public sealed record GameUpdateResult(InstalledGame Installed, bool Changed, int BlobsDownloaded, int FilesReused);
+public sealed record GameUpdateResult(InstalledGame Installed, bool Applied, int DownloadedBlobs, int ReusedBlobs);
