@@ -29,11 +29,17 @@ public sealed class LauncherConfig
     public static LauncherConfig FromCompiled()
     {
         string platform = LauncherPlatform.Current();
-        Uri baseUri = ParseBaseUri("https://downloads.launcher.example/");
+        // Desarrollo: EVNEVIO_DEV_SERVER apunta a un servidor de esta máquina y EVNEVIO_DEV_KEY
+        // trae su clave pública, que reemplaza a las compiladas.
+        string? devServer = Environment.GetEnvironmentVariable("EVNEVIO_DEV_SERVER");
+        string? devKey = Environment.GetEnvironmentVariable("EVNEVIO_DEV_KEY");
+        Uri baseUri = ParseBaseUri(devServer ?? "https://downloads.launcher.example/");
         string installRoot = LauncherPlatform.DefaultInstallRoot();
 
         var keys = new List<MinisignPublicKey>();
-        bool includeDevelopmentKeys = false;
+        bool includeDevelopmentKeys = devKey is not null;
+        if (includeDevelopmentKeys)
+            keys.Add(MinisignPublicKey.Parse(devKey!));
         if (keys.Count == 0)
         {
             foreach (string k in new[]
