@@ -6,7 +6,6 @@
  */
 using Avalonia;
 using Avalonia.Media;
-using EvneVio.App;
 using EvneVio.Core;
 
 namespace EvneVio.App;

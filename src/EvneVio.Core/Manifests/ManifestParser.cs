@@ -8,7 +8,6 @@
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
-using EvneVio.Core.Diagnostics;
 using EvneVio.Core.Security;
 
 namespace EvneVio.Core.Manifests;

@@ -16,7 +16,6 @@ using System.Security.Cryptography;
 using System.Threading;
 using System.Threading.Tasks;
 
-using EvneVio.Core.Diagnostics;
 using EvneVio.Core.Install;
 using EvneVio.Core.Manifests;
 using EvneVio.Core.Security;

@@ -12,7 +12,6 @@ using System.Runtime.ExceptionServices;
 using EvneVio.Core.Install;
 using EvneVio.Core.Manifests;
 using EvneVio.Core.Net;
-using EvneVio.Core.Platform;
 
 namespace EvneVio.Core.Update;
 

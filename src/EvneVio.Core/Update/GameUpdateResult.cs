@@ -1,7 +1,6 @@
 using EvneVio.Core.Install;
 using EvneVio.Core.Manifests;
 using EvneVio.Core.Net;
-using EvneVio.Core.Platform;
 
 namespace EvneVio.Core.Update;
 
