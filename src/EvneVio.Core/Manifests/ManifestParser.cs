@@ -148,7 +148,7 @@ public static partial class ManifestParser
             var entryFile = list.FirstOrDefault(x => x.Path == entry)
                 ?? throw Bad("El 'entry' no figura en la lista de archivos.");
             // The entry must be marked exec on every platform except windows-x64.
-            if (platform != "windows-x64" && !entryFile.Exec)
+            if (platform != LauncherPlatform.WindowsX64 && !entryFile.Exec)
                 throw Bad("El 'entry' no esta marcado como ejecutable.");
 
             return new Manifest

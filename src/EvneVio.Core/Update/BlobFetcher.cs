@@ -97,7 +97,7 @@ public sealed class BlobFetcher
 
         // Example: a setting of 32 with 5 blobs is clamped to 16, then limited to 5 workers. With
         // no blobs there are zero workers, and WhenAll over the empty array completes at once.
-        int concurrency = Math.Clamp(_config.DownloadConcurrency, 1, 16);
+        int concurrency = Math.Clamp(_config.DownloadConcurrency, 1, LauncherConfig.MaxDownloadConcurrency);
         int workers = Math.Min(concurrency, unique.Count);
 
         // The queue keeps the largest-first order, so the biggest blobs are dequeued first.

@@ -222,18 +222,18 @@ public sealed partial class GameUpdater
     private void StoreManifest(VerifiedRelease release)
     {
         var sequence = release.Manifest.Sequence;
-        var path = _layout.StoredManifest("stable", sequence);
+        var path = _layout.StoredManifest(ManifestParser.ChannelStable, sequence);
         _layout.EnsureDirectory(Path.GetDirectoryName(path)!);
         // Manifest bytes and signature are written separately; TryLoadStored requires both and
         // re-verifies them together.
         FileOps.WriteAtomic(_layout.Root, path, release.ManifestBytes);
-        FileOps.WriteAtomic(_layout.Root, _layout.StoredSignature("stable", sequence), System.Text.Encoding.UTF8.GetBytes(release.Signature));
+        FileOps.WriteAtomic(_layout.Root, _layout.StoredSignature(ManifestParser.ChannelStable, sequence), System.Text.Encoding.UTF8.GetBytes(release.Signature));
     }
 
     private Manifest? TryLoadStored(long sequence)
     {
-        var path = _layout.StoredManifest("stable", sequence);
-        var signaturePath = _layout.StoredSignature("stable", sequence);
+        var path = _layout.StoredManifest(ManifestParser.ChannelStable, sequence);
+        var signaturePath = _layout.StoredSignature(ManifestParser.ChannelStable, sequence);
         if (!File.Exists(path) || !File.Exists(signaturePath))
         {
             return null;
@@ -244,7 +244,7 @@ public sealed partial class GameUpdater
             PathPolicy.EnsureNoLinks(_layout.Root, signaturePath);
             // Beyond signature verification, the manifest's own sequence must equal the one in its
             // file name, otherwise it is treated as absent.
-            var manifest = ManifestParser.ParseVerified(File.ReadAllBytes(path), File.ReadAllText(signaturePath), _config.TrustedKeys, "stable", _config.Platform);
+            var manifest = ManifestParser.ParseVerified(File.ReadAllBytes(path), File.ReadAllText(signaturePath), _config.TrustedKeys, ManifestParser.ChannelStable, _config.Platform);
             return manifest.Sequence == sequence ? manifest : null;
         }
         catch (LauncherException ex)
@@ -338,8 +338,8 @@ public sealed partial class GameUpdater
             try
             {
                 FileOps.DeleteOwnedTree(_layout, _layout.VersionDir(sequence));
-                DeleteIfExists(_layout.StoredManifest("stable", sequence));
-                DeleteIfExists(_layout.StoredSignature("stable", sequence));
+                DeleteIfExists(_layout.StoredManifest(ManifestParser.ChannelStable, sequence));
+                DeleteIfExists(_layout.StoredSignature(ManifestParser.ChannelStable, sequence));
                 _log.Info($"Version {sequence} borrada (se conservan {string.Join(", ", keep.OrderBy(k => k))}).");
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)

@@ -187,9 +187,7 @@ public sealed class GameVerifier
                 string full = PathPolicy.ResolveInside(versionDir, f.Path);
                 // The comparison is exact, so a mode such as 0775 or 0700 is reset to 0755 as well
                 // as a mode with no execute bit.
-                if (File.GetUnixFileMode(full) != (UnixFileMode.UserRead | UnixFileMode.UserWrite
-                        | UnixFileMode.UserExecute | UnixFileMode.GroupRead | UnixFileMode.GroupExecute
-                        | UnixFileMode.OtherRead | UnixFileMode.OtherExecute))
+                if (File.GetUnixFileMode(full) != FileModes.Executable)
                 {
                     FileOps.SetMode(full, true);
                     _log.Warn($"Verificacion: {Clean(f.Path)} tenia otro modo; queda en 0755.");

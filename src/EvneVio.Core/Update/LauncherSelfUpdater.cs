@@ -68,7 +68,7 @@ public sealed class LauncherSelfUpdater
                 "El manifiesto del launcher de macOS no trae " + name +
                 " como ejecutable; se necesitan los dos (arm64 y x86_64).");
 
-        if (manifest.Platform != "macos-universal")
+        if (manifest.Platform != LauncherPlatform.MacosUniversal)
         {
             return manifest.EntryFile;
         }
@@ -209,7 +209,7 @@ public sealed class LauncherSelfUpdater
         IProgress<UpdateProgress>? progress, CancellationToken ct)
     {
         var manifest = release.Manifest;
-        if (manifest.Channel != "launcher")
+        if (manifest.Channel != ManifestParser.ChannelLauncher)
         {
             // Un manifiesto de otro canal reemplazaria el launcher con ficheros que no son suyos.
             throw new LauncherException(FailureKind.Manifest, "El manifiesto no es del canal launcher.");
@@ -384,10 +384,10 @@ public sealed class LauncherSelfUpdater
         var sequence = release.Manifest.Sequence;
         // Stored by channel and sequence; WriteAtomic is given the root so it can keep the write
         // inside the installation.
-        var path = _layout.StoredManifest("launcher", sequence);
+        var path = _layout.StoredManifest(ManifestParser.ChannelLauncher, sequence);
         _layout.EnsureDirectory(Path.GetDirectoryName(path));
         FileOps.WriteAtomic(_layout.Root, path, release.ManifestBytes);
-        FileOps.WriteAtomic(_layout.Root, _layout.StoredSignature("launcher", sequence),
+        FileOps.WriteAtomic(_layout.Root, _layout.StoredSignature(ManifestParser.ChannelLauncher, sequence),
             System.Text.Encoding.UTF8.GetBytes(release.Signature));
     }
 }
