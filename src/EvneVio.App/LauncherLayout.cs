@@ -184,8 +184,7 @@ public sealed class LauncherLayout
         // The scene is centred against the column by (197 − 190) × step / 2, which gives 7 px at
         // step 2 and 10 px at step 3 after integer division.
         int artTop = Panel.Y + pad + (artHeight - 2 * pad - artScene) / 2;
-        int frameSize = SceneSize * chrome + 2 * FrameThickness * chrome;
-        Frame = new PxRect(startX, artTop, frameSize, frameSize);
+        Frame = new PxRect(startX, artTop, artScene, artScene);
         // Each shrink cuts one ring (2 steps black, 1 step filet, 2 steps black), leaving a Scene
         // of exactly 180 steps a side, since 190 − 2 × 5 = 180.
         Filet = Frame.Grow(-FrameOuterBlack * chrome);

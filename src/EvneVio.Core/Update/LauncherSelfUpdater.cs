@@ -127,7 +127,7 @@ public sealed class LauncherSelfUpdater
     /// Si el binario en marcha tiene el tamano y la huella del ejecutable del manifiesto.
     /// Si no hay ruta o no se puede leer, se da por bueno.
     /// </summary>
-    private bool IsRunningExecutable(ManifestFile? expected, string? runningExecutable)
+    private bool IsRunningExecutable(ManifestFile expected, string? runningExecutable)
     {
         // A null or missing path counts as a match; NeedsUpdate then declines to reapply.
         if (runningExecutable == null || !File.Exists(runningExecutable))
@@ -137,11 +137,10 @@ public sealed class LauncherSelfUpdater
 
         try
         {
-            var e = expected!;
             // The size comparison runs first and short-circuits, so the whole file is hashed only
             // when the sizes agree.
-            return new FileInfo(runningExecutable).Length == e.Size
-                   && FileOps.Sha256OfFile(runningExecutable) == e.Sha256;
+            return new FileInfo(runningExecutable).Length == expected.Size
+                   && FileOps.Sha256OfFile(runningExecutable) == expected.Sha256;
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {

@@ -226,8 +226,7 @@ public sealed class LauncherSession : IDisposable
             return null;
         }
 
-        var relaunch = await _self.ApplyAsync(release, _layout.LauncherDir, progress, ct).ConfigureAwait(false);
-        return relaunch;
+        return await _self.ApplyAsync(release, _layout.LauncherDir, progress, ct).ConfigureAwait(false);
     }
 
     /// <summary>
